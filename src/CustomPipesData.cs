@@ -490,7 +490,7 @@ namespace CustomPipes {
     /// Sets a field value even if it's marked as read-only.
     /// Works by clearing the initonly flag of the field.
     /// </summary>
-    private static void SetReadOnlyField(FieldInfo field, object instance, object value) {
+    internal static void SetReadOnlyField(FieldInfo field, object instance, object value) {
       // This clears the private init-only flag on the FieldInfo so that SetValue accepts a
       // readonly field. If that private member is absent, the null-conditional skips it and
       // SetValue is still attempted, which the callers' catch blocks absorb.

@@ -440,17 +440,15 @@ internal static class HarmonyPatches
 				return;
 			}
 			
-			// The accent-only flag is not consulted here, so both view colors are overridden for
-			// every registered pipe.
 			var protoId = transportEntity.Prototype.Id.Value;
 			
 			// Check if this is one of our pipes
-			if (ColorRegistry.TryGetTransportColor(protoId, out ColorRgba color))
+			if (ColorRegistry.TryGetTransportColorInfo(protoId, out ColorRgba color, out bool accentOnly))
 			{
-				// Override PipeColor and PipeAccentColor
+				// Override PipeColor (not for accent-only pipes) and PipeAccentColor
 				var pipeColorField = transportMbType.GetField("<PipeColor>k__BackingField", 
 					BindingFlags.NonPublic | BindingFlags.Instance);
-				if (pipeColorField != null)
+				if (pipeColorField != null && !accentOnly)
 				{
 					pipeColorField.SetValue(__instance, color);
 				}

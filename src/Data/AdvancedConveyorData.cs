@@ -102,6 +102,7 @@ namespace CustomPipes.Data
             // The prototype has to be in the database before it is linked as a next tier, and
             // before the tier-5 method looks it up by id.
             protosDb.Add(flatConveyorT4, false);
+            ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.FlatConveyorT4.Value, TransportColors.FlatConveyorT4);
             // This links tier 3 to tier 4 in the upgrade chain, letting existing tier-3 belts
             // upgrade to the new tier.
             firstTier.SetNextTier(flatConveyorT4, true);
@@ -163,6 +164,7 @@ namespace CustomPipes.Data
             // Adding the prototype here makes it visible to the GetOrThrow call in
             // RegisterLooseMaterialConveyorT5.
             protosDb.Add(looseConveyorT4, false);
+            ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4.Value, TransportColors.LooseConveyorT4);
             // This extends the loose chain from tier 3 to tier 4.
             firstTier.SetNextTier(looseConveyorT4, true);
 
@@ -227,6 +229,7 @@ namespace CustomPipes.Data
             );
             // The prototype must be added before SetNextTier links it.
             protosDb.Add(flatConveyorT5, false);
+            ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.FlatConveyorT5.Value, TransportColors.FlatConveyorT5);
             // This links tier 4 to tier 5, which makes the chain run tier 3 → tier 4 → tier 5.
             firstTier.SetNextTier(flatConveyorT5, true);
 
@@ -288,6 +291,7 @@ namespace CustomPipes.Data
             // Registering first keeps the link below pointing at a prototype the database knows
             // about.
             protosDb.Add(looseConveyorT5, false);
+            ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.LooseMaterialConveyorT5.Value, TransportColors.LooseConveyorT5);
             firstTier.SetNextTier(looseConveyorT5, true);
 
             Log.Info($"AdvancedConveyorData: 5级散料传送带注册完成");

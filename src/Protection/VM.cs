@@ -229,15 +229,24 @@ public class VM
 				break;
 
 			case Opcode.CALL:
-				Push(_ip);
 				// The CALL target is an absolute code position, unlike the relative jumps.
-				_ip = ReadInt24();
+				int callTarget = ReadInt24();
+				Push(_ip);
+				_ip = callTarget;
 				break;
 
 			case Opcode.RET:
 				if (_sp > 0)
 				{
 					_ip = Pop();
+				}
+				break;
+
+			case Opcode.PRINT:
+				int printIndex = ReadInt24();
+				if (printIndex >= 0 && printIndex < VARIABLE_COUNT)
+				{
+					Log.Info($"[CustomPipes] VM PRINT [{printIndex}]: {_variables[printIndex]}");
 				}
 				break;
 
