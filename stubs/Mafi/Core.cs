@@ -29,8 +29,6 @@ namespace Mafi.Core
 		public static PartialQuantity operator *(PartialQuantity quantity, int factor) => new(quantity.Value * factor);
 
 		public static PartialQuantity operator /(PartialQuantity quantity, int divisor) => new(quantity.Value / divisor);
-
-		public override string ToString() => Value.ToString("0.###");
 	}
 
 	public readonly record struct Electricity(int Value);

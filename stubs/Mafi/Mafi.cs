@@ -13,11 +13,11 @@ public static class Log
 
 public readonly struct Option<T>
 {
-	public Option(T value) => Value = value;
+	private readonly T m_value;
+
+	public Option(T value) => m_value = value;
 
 	public static Option<T> None => default;
-
-	public T Value { get; }
 
 	public static Option<T> Some(T value) => new(value);
 
