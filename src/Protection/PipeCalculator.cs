@@ -40,7 +40,7 @@ public static class PipeCalculator
 			}
 		}
 		
-		code.AddRange(new byte[] { 1, 3, 0, 0, 32, 65, 8, 0, 0, 2, 1, 3, 0, 0, 4 });
+		code.AddRange(new byte[] { 5, 1, 3, 0, 0, 32, 65, 5, 0, 0, 2, 1, 3, 0, 0, 4 });
 		code.AddRange(BitConverter.GetBytes(2));
 		
 		code.Add(81);

@@ -26,8 +26,8 @@ public class VmTests
 
 	[Theory]
 	[InlineData(2, 3)]
-	[InlineData(1, 1)]
-	public void PipeCalculator_MultipliesByTier_AndKeepsTheQuantityWhenTierTimesQuantityIsThree(int quantity, int expectedQuantity)
+	[InlineData(1, 3)]
+	public void PipeCalculator_MultipliesByTier_AndStoresTheProductWhenTierTimesQuantityIsThree(int quantity, int expectedQuantity)
 	{
 		Assert.Equal(new[] { 30, 12, expectedQuantity }, PipeCalculator.CalculatePipeProperties(10, 4, quantity, 3));
 	}
