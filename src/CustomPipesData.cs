@@ -78,23 +78,23 @@ namespace CustomPipes {
       TransportProto pipeT5 = ExtendTransport(
         pipeT4,
         id,
-        Proto.CreateStrFromLocalized((Proto.ID)id,
+        Proto.CreateStrFromLocalized(id,
           Loc.Str(id.Value + "__name", ModTranslation.Get("Pipe V"), "advanced pipe"),
           Loc.Str(id.Value + "__desc", ModTranslation.Get("Advanced pipe with 100% higher throughput than Pipe IV."), "description of T5 pipe")),
         (throughputCoef * 2f).Tiles(),
         pipeT4.TransportedProductsSpacing,
-        (EntityCosts)pipeT4.Costs,
+        pipeT4.Costs,
         pipeT4.MaxQuantityPerTransportedProduct,
         pipeT4.Graphics.UvShiftY + 3f,
         pipeT4.Graphics.CrossSectionScale,
         pipeT4.Graphics.CrossSectionRadius,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.PipeT4),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.PipeT4),
         customColor: TransportColors.PipeT5,
         accentOnly: true);
-      registrator.PrototypesDb.Add<TransportProto>(pipeT5);
+      registrator.PrototypesDb.Add(pipeT5);
       // This links T4 to T5 as its upgrade tier. It runs after Add so the new proto is registered
       // before it is referenced.
-      pipeT4.SetNextTier<TransportProto, TransportProto>(pipeT5);
+      pipeT4.SetNextTier(pipeT5);
     }
 
     private void AddPipeT6(ProtoRegistrator registrator) {
@@ -106,7 +106,7 @@ namespace CustomPipes {
       TransportProto pipeT6 = ExtendTransport(
         pipeT5,
         id,
-        Proto.CreateStrFromLocalized((Proto.ID)id,
+        Proto.CreateStrFromLocalized(id,
           Loc.Str(id.Value + "__name", ModTranslation.Get("Pipe VI"), "ultimate pipe"),
           Loc.Str(id.Value + "__desc", ModTranslation.Get("Advanced pipe with 100% higher throughput than Pipe V, reaching 3600 units per minute."), "description of T6 pipe")),
         pipeT5.SpeedPerTick,
@@ -116,11 +116,11 @@ namespace CustomPipes {
         pipeT5.Graphics.UvShiftY + 3f,
         pipeT5.Graphics.CrossSectionScale,
         pipeT5.Graphics.CrossSectionRadius,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.PipeT4),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.PipeT4),
         customColor: TransportColors.PipeT6,
         accentOnly: true);
-      registrator.PrototypesDb.Add<TransportProto>(pipeT6);
-      pipeT5.SetNextTier<TransportProto, TransportProto>(pipeT6);
+      registrator.PrototypesDb.Add(pipeT6);
+      pipeT5.SetNextTier(pipeT6);
     }
 
     private void AddFlatConveyorT6(ProtoRegistrator registrator) {
@@ -131,7 +131,7 @@ namespace CustomPipes {
       TransportProto flatConveyorT6 = ExtendTransport(
         flatConveyorT5,
         id,
-        Proto.CreateStrFromLocalized((Proto.ID)id,
+        Proto.CreateStrFromLocalized(id,
           Loc.Str(id.Value + "__name", ModTranslation.Get("Flat Conveyor VI"), "ultimate flat conveyor belt"),
           Loc.Str(id.Value + "__desc", ModTranslation.Get("Ultimate conveyor for unit products or finished goods, reaching 3600 units per minute."), "description of T6 flat conveyor belt")),
         RelTile1f.FromTilesPerSecond(8.0),
@@ -141,10 +141,10 @@ namespace CustomPipes {
         flatConveyorT5.Graphics.UvShiftY + 2f,
         flatConveyorT5.Graphics.CrossSectionScale,
         flatConveyorT5.Graphics.CrossSectionRadius,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.FlatConveyorT3),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.FlatConveyorT3),
         customColor: TransportColors.FlatConveyorT6);
-      registrator.PrototypesDb.Add<TransportProto>(flatConveyorT6);
-      flatConveyorT5.SetNextTier<TransportProto, TransportProto>(flatConveyorT6);
+      registrator.PrototypesDb.Add(flatConveyorT6);
+      flatConveyorT5.SetNextTier(flatConveyorT6);
     }
 
     private void AddLooseConveyorT6(ProtoRegistrator registrator) {
@@ -156,21 +156,21 @@ namespace CustomPipes {
       TransportProto looseConveyorT6 = ExtendTransport(
         looseConveyorT5,
         id,
-        Proto.CreateStrFromLocalized((Proto.ID)id,
+        Proto.CreateStrFromLocalized(id,
           Loc.Str(id.Value + "__name", ModTranslation.Get("Loose Conveyor VI"), "ultimate u-shaped conveyor belt"),
           Loc.Str(id.Value + "__desc", ModTranslation.Get("Ultimate transport for bulk materials, reaching 3600 units per minute."), "description of T6 u-shaped conveyor belt")),
         looseConveyorT5.SpeedPerTick,
-        (RelTile1f)looseConveyorT5.TransportedProductsSpacing,
+        looseConveyorT5.TransportedProductsSpacing,
         Mafi.Base.Costs.Transports.LooseConveyorT3.MapToEntityCosts(registrator),
         looseConveyorT5.MaxQuantityPerTransportedProduct,
         looseConveyorT5.Graphics.UvShiftY + 2f,
         looseConveyorT5.Graphics.CrossSectionScale,
         looseConveyorT5.Graphics.CrossSectionRadius,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.LooseMaterialConveyorT3),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.LooseMaterialConveyorT3),
         customColor: TransportColors.LooseConveyorT6,
         targetSpeedPerTick: targetSpeed);
-      registrator.PrototypesDb.Add<TransportProto>(looseConveyorT6);
-      looseConveyorT5.SetNextTier<TransportProto, TransportProto>(looseConveyorT6);
+      registrator.PrototypesDb.Add(looseConveyorT6);
+      looseConveyorT5.SetNextTier(looseConveyorT6);
     }
 
     // Research for tier 4 unlocks
@@ -180,7 +180,7 @@ namespace CustomPipes {
       // nodes.
       registrator.ResearchNodeProtoBuilder.Start(ModTranslation.Get("Conveyor Belts IV"), conveyorId, ResearchCosts.ConveyorBeltsT3 * 2, "title of a research node in the research tree")
         .Description(ModTranslation.Get("Research advanced conveyor technology, unlocking Flat Conveyor IV, U-shape Conveyor IV, and Pipe V."), "description of a research node in the research tree")
-        .AddRequiredProto((Proto.ID)Ids.Research.MicrochipProduction2)
+        .AddRequiredProto(Ids.Research.MicrochipProduction2)
         .AddTransportToUnlock(new StaticEntityProto.ID("PipeT5"))
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.FlatConveyorT4)
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4)
@@ -195,7 +195,7 @@ namespace CustomPipes {
       // prerequisite will not resolve.
       registrator.ResearchNodeProtoBuilder.Start(ModTranslation.Get("Conveyor Belts V"), t5Id, ResearchCosts.ConveyorBeltsT3 * 3, "title of a research node in the research tree")
         .Description(ModTranslation.Get("Research high-speed conveyor technology, unlocking Flat Conveyor V and U-shape Conveyor V."), "description of a research node in the research tree")
-        .AddRequiredProto((Proto.ID)new ResearchNodeProto.ID("ConveyorBeltsT4"))
+        .AddRequiredProto(new ResearchNodeProto.ID("ConveyorBeltsT4"))
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.FlatConveyorT5)
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.LooseMaterialConveyorT5)
         .SetGridPosition(new Vector2i(148, 24))
@@ -209,7 +209,7 @@ namespace CustomPipes {
       // registered in AddPipeT6.
       registrator.ResearchNodeProtoBuilder.Start(ModTranslation.Get("Conveyor Belts VI"), t6Id, ResearchCosts.ConveyorBeltsT3 * 4, "title of a research node in the research tree")
         .Description(ModTranslation.Get("Research ultimate conveyor technology, unlocking Pipe VI, Flat Conveyor VI, and U-shape Conveyor VI."), "description of a research node in the research tree")
-        .AddRequiredProto((Proto.ID)new ResearchNodeProto.ID("ConveyorBeltsT5"))
+        .AddRequiredProto(new ResearchNodeProto.ID("ConveyorBeltsT5"))
         .AddTransportToUnlock(new StaticEntityProto.ID("PipeT6"))
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.FlatConveyorT6)
         .AddTransportToUnlock(AdvancedConveyorIds.Transports.LooseMaterialConveyorT6)
@@ -230,17 +230,17 @@ namespace CustomPipes {
       TransportProto t2 = ExtendTransport(
         t1,
         idT2,
-        Proto.CreateStrFromLocalized((Proto.ID)idT2,
-          ((Proto)t1).Strings.Name.AppendRomanNumeral(2),
+        Proto.CreateStrFromLocalized(idT2,
+          t1.Strings.Name.AppendRomanNumeral(2),
           Loc.Str("MoltenMetalChannelT2__desc", ModTranslation.Get("Advanced channel with 100% higher throughput."), "description of T2 molten channel")),
         (baseSpeedF32 * 2f).Tiles(),
         (baseSpacingF32 * 2f).Tiles(),
-        ((EntityProto)t1).Costs,
+        t1.Costs,
         (baseQuantity.Value * 2).Quantity(),
         0f,
         1f,
         1f,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.MoltenMetalChannel),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.MoltenMetalChannel),
         customColor: TransportColors.MoltenChannelT2);
 
       StaticEntityProto.ID idT3 = new StaticEntityProto.ID("MoltenMetalChannelT3");
@@ -248,27 +248,27 @@ namespace CustomPipes {
       TransportProto t3 = ExtendTransport(
         t1,
         idT3,
-        Proto.CreateStrFromLocalized((Proto.ID)idT3,
-          ((Proto)t1).Strings.Name.AppendRomanNumeral(3),
+        Proto.CreateStrFromLocalized(idT3,
+          t1.Strings.Name.AppendRomanNumeral(3),
           Loc.Str("MoltenMetalChannelT3__desc", ModTranslation.Get("Advanced channel with 200% higher throughput."), "description of T3 molten channel")),
         (baseSpeedF32 * 3f).Tiles(),
         (baseSpacingF32 * 3f).Tiles(),
-        ((EntityProto)t1).Costs,
+        t1.Costs,
         (baseQuantity.Value * 3).Quantity(),
         0f,
         1f,
         1f,
-        customIconPath: (Option<string>)BaseGameTransportIcon(Ids.Transports.MoltenMetalChannel),
+        customIconPath: BaseGameTransportIcon(Ids.Transports.MoltenMetalChannel),
         customColor: TransportColors.MoltenChannelT3);
 
       // Both tiers are added only after both have been built, and before the tier links below are
       // set.
-      registrator.PrototypesDb.Add<TransportProto>(t2);
-      registrator.PrototypesDb.Add<TransportProto>(t3);
+      registrator.PrototypesDb.Add(t2);
+      registrator.PrototypesDb.Add(t3);
 
       // This forms the upgrade chain base channel, then T2, then T3.
-      t1.SetNextTier<TransportProto, TransportProto>(t2);
-      t2.SetNextTier<TransportProto, TransportProto>(t3);
+      t1.SetNextTier(t2);
+      t2.SetNextTier(t3);
     }
 
     private static TransportProto ExtendTransport(
@@ -321,7 +321,7 @@ namespace CustomPipes {
         customIconPath.GetValueOrDefault(),
         true,
         int.MaxValue,
-        (ImmutableArray<ToolbarEntryData>?)source.Graphics.Categories,
+        source.Graphics.Categories,
         false);
 
       // Clamp transport capacity to safe maximum to prevent runtime overflow.
@@ -361,7 +361,7 @@ namespace CustomPipes {
         source.AllowMixedProducts,
         source.IsBuildable,
         costs,
-        ((StaticEntityProto)source).ConstructionDurationPerProduct,
+        source.ConstructionDurationPerProduct,
         gfx);
 
       // If we capped quantities, patch the transport's internal state
@@ -458,7 +458,7 @@ namespace CustomPipes {
           // Try to multiply by 2 (for conveyor scaling case)
           var multiplyMethod = currentTicksType.GetMethod("op_Multiply", new[] { currentTicksType, typeof(int) });
           if (multiplyMethod != null) {
-            object? newTicks = multiplyMethod.Invoke(null, new[] { currentTicks, (object)2 });
+            object? newTicks = multiplyMethod.Invoke(null, new[] { currentTicks, 2 });
             if (newTicks != null) {
               SetReadOnlyField(ticksField, transport, newTicks);
             }
@@ -473,7 +473,7 @@ namespace CustomPipes {
           
           var multiplyMethod = currentPer60Type.GetMethod("op_Multiply", new[] { currentPer60Type, typeof(int) });
           if (multiplyMethod != null) {
-            object? newPer60 = multiplyMethod.Invoke(null, new[] { currentPer60, (object)2 });
+            object? newPer60 = multiplyMethod.Invoke(null, new[] { currentPer60, 2 });
             if (newPer60 != null) {
               SetReadOnlyField(per60Field, transport, newPer60);
             }
@@ -504,7 +504,7 @@ namespace CustomPipes {
     /// </summary>
     private static Option<string> BaseGameTransportIcon(StaticEntityProto.ID id) {
       // The path is built from the id string alone, and nothing here checks that the file exists.
-      return (Option<string>)$"Assets/Unity/Generated/Icons/Transport/{id.ToString()}.png";
+      return $"Assets/Unity/Generated/Icons/Transport/{id.ToString()}.png";
     }
   }
 }
