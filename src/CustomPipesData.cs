@@ -286,35 +286,25 @@ namespace CustomPipes {
       ColorRgba? customColor = null,
       bool accentOnly = false,
       RelTile1f? targetSpeedPerTick = null) {
-      Option<TransportProto.Gfx.TransportInstancedRenderingData> instancedRenderingData = source.Graphics.InstancedRenderingData;
-      ImmutableArray<TransportProto.Gfx.TransportCrossSectionLod> crossSectionLods = source.Graphics.CrossSectionLods;
-      bool renderProducts = source.Graphics.RenderProducts;
       // With accentOnly the source's per-product colouring is kept. Otherwise any custom colour
       // turns per-product colouring off.
       bool usePerProductColoring = accentOnly
         ? source.Graphics.UsePerProductColoring
         : customColor == null && source.Graphics.UsePerProductColoring;
-      string materialPath = source.Graphics.MaterialPath;
-      RelTile1f transportUvLength = source.Graphics.TransportUvLength;
-      bool renderTransportedProducts = source.Graphics.RenderTransportedProducts;
-      string soundOnBuildPrefabPath = source.Graphics.SoundOnBuildPrefabPath;
-      Option<TransportProto.Gfx.FlowIndicatorSpec> flowIndicator = source.Graphics.FlowIndicator;
-      Option<string> verticalConnectorPrefabPath = source.Graphics.VerticalConnectorPrefabPath;
-      IReadOnlyDictionary<TransportPillarAttachmentType, string> pillarAttachments = source.Graphics.PillarAttachments;
       // Most graphics settings are copied from the source. Only the UV shift, cross-section size,
       // colouring mode and icon come from the arguments.
       TransportProto.Gfx gfx = new TransportProto.Gfx(
-        crossSectionLods,
-        renderProducts,
-        materialPath,
-        transportUvLength,
-        renderTransportedProducts,
-        soundOnBuildPrefabPath,
-        flowIndicator,
-        verticalConnectorPrefabPath,
-        pillarAttachments,
+        source.Graphics.CrossSectionLods,
+        source.Graphics.RenderProducts,
+        source.Graphics.MaterialPath,
+        source.Graphics.TransportUvLength,
+        source.Graphics.RenderTransportedProducts,
+        source.Graphics.SoundOnBuildPrefabPath,
+        source.Graphics.FlowIndicator,
+        source.Graphics.VerticalConnectorPrefabPath,
+        source.Graphics.PillarAttachments,
         uvShiftY,
-        instancedRenderingData,
+        source.Graphics.InstancedRenderingData,
         crossSectionRadius,
         crossSectionScale,
         usePerProductColoring,
@@ -335,12 +325,10 @@ namespace CustomPipes {
         wasCapped = true;
       }
 
-      RelTile1f finalSpeedPerTick = speedPerTick;
       bool hadSpeedOverride = false;
       // The flag is set only when a target is given and differs from speedPerTick. The constructor
       // always receives speedPerTick; the target is applied afterwards by reflection.
       if (targetSpeedPerTick != null && speedPerTick.Equals(targetSpeedPerTick.Value) == false) {
-        finalSpeedPerTick = speedPerTick;
         hadSpeedOverride = true;
       }
 
@@ -349,7 +337,7 @@ namespace CustomPipes {
         source.SurfaceRelativeHeight,
         safeQuantity,
         transportedProductsSpacing,
-        finalSpeedPerTick,
+        speedPerTick,
         source.ZStepLength,
         source.NeedsPillarsAtGround,
         source.CanBeBuried,
