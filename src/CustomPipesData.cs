@@ -73,7 +73,7 @@ namespace CustomPipes {
       TransportProto pipeT4 = registrator.PrototypesDb.GetOrThrow<TransportProto>(Ids.Transports.PipeT4);
       // This is the T4 speed per tick. Doubling it gives the T5 speed, while T4 costs, spacing and
       // quantity are kept.
-      float throughputCoef = pipeT4.SpeedPerTick.Value.ToFloat();
+      float pipeT4Speed = pipeT4.SpeedPerTick.Value.ToFloat();
       StaticEntityProto.ID id = new StaticEntityProto.ID("PipeT5");
       TransportProto pipeT5 = ExtendTransport(
         pipeT4,
@@ -81,7 +81,7 @@ namespace CustomPipes {
         Proto.CreateStrFromLocalized(id,
           Loc.Str(id.Value + "__name", ModTranslation.Get("Pipe V"), "advanced pipe"),
           Loc.Str(id.Value + "__desc", ModTranslation.Get("Advanced pipe with 100% higher throughput than Pipe IV."), "description of T5 pipe")),
-        (throughputCoef * 2f).Tiles(),
+        (pipeT4Speed * 2f).Tiles(),
         pipeT4.TransportedProductsSpacing,
         pipeT4.Costs,
         pipeT4.MaxQuantityPerTransportedProduct,
@@ -402,9 +402,9 @@ namespace CustomPipes {
           // over 4 waypoints gives 1.5 per tick.
           PartialQuantity throughputPerTick = targetQuantity.AsPartial / spacingWaypoints;
 
-          var ticksPerTickField = type.GetField("ThroughputPerTick", BindingFlags.Public | BindingFlags.Instance);
-          if (ticksPerTickField != null) {
-            SetReadOnlyField(ticksPerTickField, transport, throughputPerTick);
+          var throughputPerTickField = type.GetField("ThroughputPerTick", BindingFlags.Public | BindingFlags.Instance);
+          if (throughputPerTickField != null) {
+            SetReadOnlyField(throughputPerTickField, transport, throughputPerTick);
           }
 
           // Recalculate ThroughputPer60
@@ -437,18 +437,18 @@ namespace CustomPipes {
         }
 
         // Recalculate ThroughputPerTick
-        var ticksField = type.GetField("ThroughputPerTick", BindingFlags.Public | BindingFlags.Instance);
-        if (ticksField != null) {
-          object currentTicks = ticksField.GetValue(transport)!;
+        var throughputPerTickField = type.GetField("ThroughputPerTick", BindingFlags.Public | BindingFlags.Instance);
+        if (throughputPerTickField != null) {
+          object currentThroughputPerTick = throughputPerTickField.GetValue(transport)!;
           // Find the type of ThroughputPerTick (likely PartialQuantity or RelTile)
-          var currentTicksType = currentTicks.GetType();
+          var currentThroughputPerTickType = currentThroughputPerTick.GetType();
           
           // Try to multiply by 2 (for conveyor scaling case)
-          var multiplyMethod = currentTicksType.GetMethod("op_Multiply", new[] { currentTicksType, typeof(int) });
+          var multiplyMethod = currentThroughputPerTickType.GetMethod("op_Multiply", new[] { currentThroughputPerTickType, typeof(int) });
           if (multiplyMethod != null) {
-            object? newTicks = multiplyMethod.Invoke(null, new[] { currentTicks, 2 });
-            if (newTicks != null) {
-              SetReadOnlyField(ticksField, transport, newTicks);
+            object? newThroughputPerTick = multiplyMethod.Invoke(null, new[] { currentThroughputPerTick, 2 });
+            if (newThroughputPerTick != null) {
+              SetReadOnlyField(throughputPerTickField, transport, newThroughputPerTick);
             }
           }
         }
