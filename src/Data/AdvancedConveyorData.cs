@@ -50,8 +50,8 @@ namespace CustomPipes.Data
             var protosDb = registrator.PrototypesDb;
 
             // Get parent conveyor to inherit all properties from (FlatConveyorT3)
-            var firstTier = protosDb.GetOrThrow<TransportProto>(Ids.Transports.FlatConveyorT3);
-            // The port shape is fetched by its own id rather than taken from firstTier, so the new
+            var previousTier = protosDb.GetOrThrow<TransportProto>(Ids.Transports.FlatConveyorT3);
+            // The port shape is fetched by its own id rather than taken from previousTier, so the new
             // belt connects to the same ports as the base flat conveyors.
             var ioPortShape = protosDb.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.FlatConveyor);
 
@@ -81,23 +81,23 @@ namespace CustomPipes.Data
             var flatConveyorT4 = new TransportProto(
                 AdvancedConveyorIds.Transports.FlatConveyorT4,
                 Proto.CreateStrFromLocalized(AdvancedConveyorIds.Transports.FlatConveyorT4, flatT4Name, flatT4Desc),
-                firstTier.SurfaceRelativeHeight,
+                previousTier.SurfaceRelativeHeight,
                 capacity: 3.Quantity(),
                 width: 0.58.Tiles(),
                 speed,  // 使用新速度
-                firstTier.ZStepLength,
-                firstTier.NeedsPillarsAtGround,
-                firstTier.CanBeBuried,
-                firstTier.TileSurfaceWhenOnGround,
-                maxPillarSupportRadius: firstTier.MaxPillarSupportRadius,
+                previousTier.ZStepLength,
+                previousTier.NeedsPillarsAtGround,
+                previousTier.CanBeBuried,
+                previousTier.TileSurfaceWhenOnGround,
+                maxPillarSupportRadius: previousTier.MaxPillarSupportRadius,
                 ioPortShapeProto: ioPortShape,
                 nominallyWorkingElectricityConsumption: electricity,  // 使用新电力
-                cornersSharpnessPercent: firstTier.CornersSharpnessPercent,
-                allowMixedProducts: firstTier.AllowMixedProducts,
-                isBuildable: firstTier.IsBuildable,
+                cornersSharpnessPercent: previousTier.CornersSharpnessPercent,
+                allowMixedProducts: previousTier.AllowMixedProducts,
+                isBuildable: previousTier.IsBuildable,
                 FlatConveyorT3.MapToEntityCosts(registrator),
-                firstTier.ConstructionDurationPerProduct,
-                CreateFlatConveyorGfx(firstTier, categories)
+                previousTier.ConstructionDurationPerProduct,
+                CreateFlatConveyorGfx(previousTier, categories)
             );
             // The prototype has to be in the database before it is linked as a next tier, and
             // before the tier-5 method looks it up by id.
@@ -105,7 +105,7 @@ namespace CustomPipes.Data
             ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.FlatConveyorT4.Value, TransportColors.FlatConveyorT4);
             // This links tier 3 to tier 4 in the upgrade chain, letting existing tier-3 belts
             // upgrade to the new tier.
-            firstTier.SetNextTier(flatConveyorT4, true);
+            previousTier.SetNextTier(flatConveyorT4, true);
 
             Log.Info($"AdvancedConveyorData: 4级平板传送带注册完成");
         }
@@ -119,7 +119,7 @@ namespace CustomPipes.Data
             // Get prototypes from database
             var protosDb = registrator.PrototypesDb;
             // The base prototype must already be registered, or GetOrThrow throws.
-            var firstTier = protosDb.GetOrThrow<TransportProto>(Ids.Transports.LooseMaterialConveyorT3);
+            var previousTier = protosDb.GetOrThrow<TransportProto>(Ids.Transports.LooseMaterialConveyorT3);
             var ioPortShape = protosDb.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.LooseMaterialConveyor);
             var categories = registrator.GetCategoriesProtos(Ids.ToolbarCategories.Transports_Loose);
 
@@ -143,36 +143,36 @@ namespace CustomPipes.Data
             var looseConveyorT4 = new TransportProto(
                 AdvancedConveyorIds.Transports.LooseMaterialConveyorT4,
                 Proto.CreateStrFromLocalized(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4, looseT4Name, looseT4Desc),
-                firstTier.SurfaceRelativeHeight,
+                previousTier.SurfaceRelativeHeight,
                 capacity: 3.Quantity(),
                 width: 0.58.Tiles(),
                 speed,  // 使用新速度
-                firstTier.ZStepLength,
-                firstTier.NeedsPillarsAtGround,
-                firstTier.CanBeBuried,
-                firstTier.TileSurfaceWhenOnGround,
-                maxPillarSupportRadius: firstTier.MaxPillarSupportRadius,
+                previousTier.ZStepLength,
+                previousTier.NeedsPillarsAtGround,
+                previousTier.CanBeBuried,
+                previousTier.TileSurfaceWhenOnGround,
+                maxPillarSupportRadius: previousTier.MaxPillarSupportRadius,
                 ioPortShapeProto: ioPortShape,
                 nominallyWorkingElectricityConsumption: electricity,  // 使用新电力
-                cornersSharpnessPercent: firstTier.CornersSharpnessPercent,
-                allowMixedProducts: firstTier.AllowMixedProducts,
-                isBuildable: firstTier.IsBuildable,
+                cornersSharpnessPercent: previousTier.CornersSharpnessPercent,
+                allowMixedProducts: previousTier.AllowMixedProducts,
+                isBuildable: previousTier.IsBuildable,
                 LooseConveyorT3.MapToEntityCosts(registrator),
-                firstTier.ConstructionDurationPerProduct,
-                CreateLooseConveyorGfx(firstTier, categories)
+                previousTier.ConstructionDurationPerProduct,
+                CreateLooseConveyorGfx(previousTier, categories)
             );
             // Adding the prototype here makes it visible to the GetOrThrow call in
             // RegisterLooseMaterialConveyorT5.
             protosDb.Add(looseConveyorT4, false);
             ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4.Value, TransportColors.LooseConveyorT4);
             // This extends the loose chain from tier 3 to tier 4.
-            firstTier.SetNextTier(looseConveyorT4, true);
+            previousTier.SetNextTier(looseConveyorT4, true);
 
             Log.Info($"AdvancedConveyorData: 4级散料传送带注册完成");
         }
 
         /// <summary>
-        /// Here firstTier is the tier-4 prototype registered above, so the inherited properties
+        /// Here previousTier is the tier-4 prototype registered above, so the inherited properties
         /// reach tier 5 through tier 4 rather than straight from tier 3.
         /// </summary>
         private void RegisterFlatConveyorT5(ProtoRegistrator registrator)
@@ -185,7 +185,7 @@ namespace CustomPipes.Data
             // Get prototypes from database
             ProtosDb protosDb = registrator.PrototypesDb;
             // 直接从数据库获取Tier4的平板传送带
-            var firstTier = protosDb.GetOrThrow<TransportProto>(AdvancedConveyorIds.Transports.FlatConveyorT4);
+            var previousTier = protosDb.GetOrThrow<TransportProto>(AdvancedConveyorIds.Transports.FlatConveyorT4);
             // The port shape is the same as tiers 3 and 4, so tier-5 belts join to lower tiers
             // directly.
             var ioPortShape = protosDb.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.FlatConveyor);
@@ -209,29 +209,29 @@ namespace CustomPipes.Data
             var flatConveyorT5 = new TransportProto(
                 AdvancedConveyorIds.Transports.FlatConveyorT5,
                 Proto.CreateStrFromLocalized(AdvancedConveyorIds.Transports.FlatConveyorT5, flatT5Name, flatT5Desc),
-                firstTier.SurfaceRelativeHeight,
+                previousTier.SurfaceRelativeHeight,
                 capacity: 3.Quantity(),
                 width: 0.58.Tiles(),
                 speed,  // 使用新速度
-                firstTier.ZStepLength,
-                firstTier.NeedsPillarsAtGround,
-                firstTier.CanBeBuried,
-                firstTier.TileSurfaceWhenOnGround,
-                maxPillarSupportRadius: firstTier.MaxPillarSupportRadius,
+                previousTier.ZStepLength,
+                previousTier.NeedsPillarsAtGround,
+                previousTier.CanBeBuried,
+                previousTier.TileSurfaceWhenOnGround,
+                maxPillarSupportRadius: previousTier.MaxPillarSupportRadius,
                 ioPortShapeProto: ioPortShape,
                 nominallyWorkingElectricityConsumption: electricity,  // 使用新电力
-                cornersSharpnessPercent: firstTier.CornersSharpnessPercent,
-                allowMixedProducts: firstTier.AllowMixedProducts,
-                isBuildable: firstTier.IsBuildable,
+                cornersSharpnessPercent: previousTier.CornersSharpnessPercent,
+                allowMixedProducts: previousTier.AllowMixedProducts,
+                isBuildable: previousTier.IsBuildable,
                 FlatConveyorT3.MapToEntityCosts(registrator),
-                firstTier.ConstructionDurationPerProduct,
-                CreateFlatConveyorT5Gfx(firstTier, categories)
+                previousTier.ConstructionDurationPerProduct,
+                CreateFlatConveyorT5Gfx(previousTier, categories)
             );
             // The prototype must be added before SetNextTier links it.
             protosDb.Add(flatConveyorT5, false);
             ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.FlatConveyorT5.Value, TransportColors.FlatConveyorT5);
             // This links tier 4 to tier 5, which makes the chain run tier 3 → tier 4 → tier 5.
-            firstTier.SetNextTier(flatConveyorT5, true);
+            previousTier.SetNextTier(flatConveyorT5, true);
 
             Log.Info($"AdvancedConveyorData: 5级平板传送带注册完成");
         }
@@ -247,7 +247,7 @@ namespace CustomPipes.Data
             // 直接从数据库获取Tier4的散料传送带
             ProtosDb protosDb = registrator.PrototypesDb;
             // GetOrThrow throws here if the tier-4 loose conveyor was not registered first.
-            var firstTier = protosDb.GetOrThrow<TransportProto>(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4);
+            var previousTier = protosDb.GetOrThrow<TransportProto>(AdvancedConveyorIds.Transports.LooseMaterialConveyorT4);
             var ioPortShape = protosDb.GetOrThrow<IoPortShapeProto>(Ids.IoPortShapes.LooseMaterialConveyor);
             // The category is the same as the lower loose tiers, so tier 5 appears in the same
             // toolbar group.
@@ -270,29 +270,29 @@ namespace CustomPipes.Data
             var looseConveyorT5 = new TransportProto(
                 AdvancedConveyorIds.Transports.LooseMaterialConveyorT5,
                 Proto.CreateStrFromLocalized(AdvancedConveyorIds.Transports.LooseMaterialConveyorT5, looseT5Name, looseT5Desc),
-                firstTier.SurfaceRelativeHeight,
+                previousTier.SurfaceRelativeHeight,
                 capacity: 3.Quantity(),
                 width: 0.58.Tiles(),
                 speed,  // 使用新速度
-                firstTier.ZStepLength,
-                firstTier.NeedsPillarsAtGround,
-                firstTier.CanBeBuried,
-                firstTier.TileSurfaceWhenOnGround,
-                maxPillarSupportRadius: firstTier.MaxPillarSupportRadius,
+                previousTier.ZStepLength,
+                previousTier.NeedsPillarsAtGround,
+                previousTier.CanBeBuried,
+                previousTier.TileSurfaceWhenOnGround,
+                maxPillarSupportRadius: previousTier.MaxPillarSupportRadius,
                 ioPortShapeProto: ioPortShape,
                 nominallyWorkingElectricityConsumption: electricity,  // 使用新电力
-                cornersSharpnessPercent: firstTier.CornersSharpnessPercent,
-                allowMixedProducts: firstTier.AllowMixedProducts,
-                isBuildable: firstTier.IsBuildable,
+                cornersSharpnessPercent: previousTier.CornersSharpnessPercent,
+                allowMixedProducts: previousTier.AllowMixedProducts,
+                isBuildable: previousTier.IsBuildable,
                 LooseConveyorT3.MapToEntityCosts(registrator),
-                firstTier.ConstructionDurationPerProduct,
-                CreateLooseConveyorT5Gfx(firstTier, categories)
+                previousTier.ConstructionDurationPerProduct,
+                CreateLooseConveyorT5Gfx(previousTier, categories)
             );
             // Registering first keeps the link below pointing at a prototype the database knows
             // about.
             protosDb.Add(looseConveyorT5, false);
             ColorRegistry.RegisterTransportColor(AdvancedConveyorIds.Transports.LooseMaterialConveyorT5.Value, TransportColors.LooseConveyorT5);
-            firstTier.SetNextTier(looseConveyorT5, true);
+            previousTier.SetNextTier(looseConveyorT5, true);
 
             Log.Info($"AdvancedConveyorData: 5级散料传送带注册完成");
         }
