@@ -110,8 +110,7 @@ public class VM
 				break;
 
 			case Opcode.PUSH:
-				int pushValue = ReadInt24();
-				Push(pushValue);
+				Push(ReadInt24());
 				break;
 
 			case Opcode.POP:
@@ -121,8 +120,7 @@ public class VM
 			case Opcode.DUP:
 				if (_sp > 0)
 				{
-					int dupValue = _stack[_sp - 1];
-					Push(dupValue);
+					Push(_stack[_sp - 1]);
 				}
 				break;
 
@@ -201,8 +199,7 @@ public class VM
 				break;
 
 			case Opcode.NOT:
-				int notA = Pop();
-				Push(~notA);
+				Push(~Pop());
 				break;
 
 			case Opcode.JMP:
