@@ -1,14 +1,11 @@
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using Mafi;
 using Mafi.Base;
 using Mafi.Base.Prototypes.Research;
-using Mafi.Collections.ImmutableCollections;
 using Mafi.Core;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
-using Mafi.Core.Entities.Static.Layout;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
